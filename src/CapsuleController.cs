@@ -522,7 +522,7 @@ namespace ValheimCapsules
             // precedence.
             if (s.Problem == null && Vector3.Distance(player.transform.position, anchor) > MaxPlantDistance)
             {
-                s.Problem = "Too far away.";
+                s.Problem = plan.Problem = "Too far away.";
             }
         }
 

@@ -49,6 +49,7 @@ namespace ValheimCapsules
             s.m_weight = 1f;
 
             WandModel.Apply(item.ItemPrefab);
+            item.ItemPrefab.transform.Find("attach")?.gameObject.AddComponent<WandComponent>();
             ItemManager.Instance.AddItem(item);
 
             LocalizationManager.Instance.AddToken(TokenName, "Capsule Seed");

@@ -46,7 +46,7 @@ namespace ValheimCapsules
         private void OnDestroy()
         {
             // Removes only the patches made under this Harmony ID.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }
