@@ -2,6 +2,7 @@
 // world, loads Plugin as BepInEx does, fires Jotunn's vanilla-prefabs event, then reads the
 // player's actions from standard input, one a line, and prints what the game would show.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Jotunn.Managers;
@@ -50,7 +51,7 @@ public static class Host
             if (!Act(w, line.Trim().Substring(w[0].Length).Trim()))
                 System.Console.WriteLine(Usage);
         }
-        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or OverflowException)
+        catch (Exception e) when (e is FormatException or IndexOutOfRangeException or OverflowException or KeyNotFoundException)
         {
             System.Console.WriteLine(Usage);
         }

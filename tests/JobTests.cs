@@ -8,6 +8,9 @@ using ValheimCapsules.Core;
 using Xunit;
 using Object = UnityEngine.Object;
 
+// The stand-in game is one world per process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ValheimCapsules.Tests
 {
     /// <summary>The jobs, played through the start as a player would.</summary>
@@ -62,6 +65,7 @@ namespace ValheimCapsules.Tests
             bool Patched() => Harmony.GetAllPatchedMethods().Any(m => Harmony.GetPatchInfo(m).Owners.Contains("com.valheimcapsules.mod"));
             Assert.True(Patched());
             Assert.DoesNotContain("Unknown command", Play("console capsule_scan", "console capsule_clean_stilts"));
+            Assert.Equal(2, Count(Play("strike", "give Torch", "equip Torch", "wait 1", "strike"), "(the swing goes ahead)"));
             Object.Destroy(Host.Plugin.gameObject);
             Assert.False(Patched());
         }
@@ -225,10 +229,10 @@ namespace ValheimCapsules.Tests
         [Fact]
         public void FullSeedShowsARenderAndItsNameInTheInventory()
         {
-            string output = Start([.. House, "inventory", .. Seal, "inventory"]);
+            string output = Start([.. House, "inventory", "strike", "wait 1", "strike", "type Cabin", "inventory"]);
             Assert.Contains("Capsule Seed x1 (in hand): A seed wand that holds a whole building.", output);
             Assert.Contains("[icon: image 64x64]", output);
-            Assert.Contains("Capsule Seed x1 (in hand): Home (4 pieces) / A seed wand", output);
+            Assert.Contains("Capsule Seed x1 (in hand): Cabin (4 pieces) / A seed wand", output);
             Assert.Contains("[icon: render of 4 meshes 128x128]", output);
         }
 
