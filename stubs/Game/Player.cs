@@ -65,13 +65,16 @@ public sealed class Player : Humanoid
 public sealed class Inventory
 {
     private readonly List<ItemDrop.ItemData> _items = new();
-    public int m_changes;
 
     public List<ItemDrop.ItemData> GetAllItems() => _items;
     public void AddItem(ItemDrop.ItemData item) => _items.Add(item);
     public bool ContainsItem(ItemDrop.ItemData item) => _items.Contains(item);
     public int CountItems(string name) => _items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public void Changed(bool sort = false, bool save = false) => m_changes++;
+
+    // Where the game would refresh the inventory's display.
+    public void Changed(bool sort = false, bool save = false)
+    {
+    }
 
     public void RemoveItem(string name, int amount)
     {

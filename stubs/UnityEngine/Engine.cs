@@ -22,8 +22,6 @@ public class Object
     public override bool Equals(object o) => ReferenceEquals(this, o);
     public override int GetHashCode() => base.GetHashCode();
 
-    public static GameObject Instantiate(GameObject original) => Instantiate(original, null, true);
-
     public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
     {
         GameObject go = Copy(original, null);
@@ -201,7 +199,6 @@ public sealed class Transform : Component, IEnumerable
     public Vector3 localScale = Vector3.one;
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
-    public int childCount => children.Count;
 
     public void SetParent(Transform p, bool worldPositionStays = true)
     {
@@ -250,14 +247,7 @@ public sealed class Transform : Component, IEnumerable
 
 public static class Time
 {
-    public static float time { get; private set; }
-    public static float deltaTime { get; private set; }
-
-    internal static void Advance(float dt)
-    {
-        deltaTime = dt;
-        time += dt;
-    }
+    public static float time { get; internal set; }
 }
 
 /// <summary>The host's frame loop.</summary>
@@ -283,7 +273,7 @@ public static class Engine
     /// <summary>One frame: time moves on and every enabled behaviour of an active object updates.</summary>
     public static void Frame(float dt)
     {
-        Time.Advance(dt);
+        Time.time += dt;
         Graphics.Draws.Clear();
         foreach (GameObject go in GameObject.All.ToList())
             if (go && go.activeInHierarchy)

@@ -34,12 +34,9 @@ public struct Vector3
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
-    public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public float this[int i] { get => Unsafe.Add(ref x, (uint)i < 3 ? i : throw new IndexOutOfRangeException()); set => Unsafe.Add(ref x, (uint)i < 3 ? i : throw new IndexOutOfRangeException()) = value; }
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
@@ -50,7 +47,6 @@ public struct Vector4
 {
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public float this[int i] { get => Unsafe.Add(ref x, (uint)i < 4 ? i : throw new IndexOutOfRangeException()); set => Unsafe.Add(ref x, (uint)i < 4 ? i : throw new IndexOutOfRangeException()) = value; }
 }
 
 public struct Quaternion
@@ -59,7 +55,6 @@ public struct Quaternion
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0, 0, 0, 1);
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public Vector3 eulerAngles
     {
         get
@@ -104,7 +99,6 @@ public struct Quaternion
         var u = Vector3.Cross(f, r);
         return new Matrix4x4 { m00 = r.x, m10 = r.y, m20 = r.z, m01 = u.x, m11 = u.y, m21 = u.z, m02 = f.x, m12 = f.y, m22 = f.z, m33 = 1 }.rotation;
     }
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
 }
 
 public struct Matrix4x4
@@ -137,7 +131,6 @@ public struct Matrix4x4
         return m;
     }
     public Vector3 MultiplyPoint3x4(Vector3 v) => MultiplyVector(v) + new Vector3(m03, m13, m23);
-    public Vector3 MultiplyPoint(Vector3 v) => MultiplyPoint3x4(v) / (m30 * v.x + m31 * v.y + m32 * v.z + m33);
     public Vector3 MultiplyVector(Vector3 v) => new(
         m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
     public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
@@ -182,7 +175,6 @@ public struct Bounds
     public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
     public Vector3 center { get => c; set => c = value; }
     public Vector3 size { get => e * 2; set => e = value * 0.5f; }
-    public Vector3 extents => e;
     public Vector3 min => c - e;
     public Vector3 max => c + e;
     public void Encapsulate(Vector3 p)
@@ -191,7 +183,6 @@ public struct Bounds
         c = (lo + hi) * 0.5f; e = (hi - lo) * 0.5f;
     }
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-    public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
     public bool IntersectRay(Ray ray, out float distance)
     {
         float t0 = float.NegativeInfinity, t1 = float.PositiveInfinity;
@@ -208,7 +199,6 @@ public struct Bounds
         distance = MathF.Max(t0, 0);
         return true;
     }
-    public override string ToString() => $"Center: {c}, Extents: {e}";
 }
 
 public struct Rect
@@ -226,8 +216,6 @@ public struct Color
     public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public Color(float r, float g, float b) : this(r, g, b, 1) { }
     public static Color white => new(1, 1, 1, 1);
-    public static Color black => new(0, 0, 0, 1);
-    public static Color clear => new(0, 0, 0, 0);
     public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
     public static void RGBToHSV(Color rgb, out float H, out float S, out float V)
     {
@@ -243,30 +231,15 @@ public struct Color
         float h = Mathf.Repeat(H, 1) * 6, f = h - MathF.Floor(h), p = V * (1 - S), q = V * (1 - S * f), t = V * (1 - S * (1 - f));
         return ((int)h % 6) switch { 0 => new(V, t, p), 1 => new(q, V, p), 2 => new(p, V, t), 3 => new(p, q, V), 4 => new(t, p, V), _ => new(V, p, q) };
     }
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }
 
 public static class Mathf
 {
-    public const float PI = MathF.PI, Deg2Rad = PI * 2f / 360f, Rad2Deg = 1f / Deg2Rad, Infinity = float.PositiveInfinity;
-    public static readonly float Epsilon = float.Epsilon;
-    public static float Abs(float f) => MathF.Abs(f);
-    public static float Min(float a, float b) => a < b ? a : b;
+    public const float Deg2Rad = MathF.PI * 2f / 360f, Rad2Deg = 1f / Deg2Rad;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Sin(float f) => MathF.Sin(f);
-    public static float Cos(float f) => MathF.Cos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Round(float f) => MathF.Round(f);
-    public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
     public static float Sign(float f) => f >= 0 ? 1 : -1;
     public static float Repeat(float t, float length) => t - MathF.Floor(t / length) * length;
-    public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 }

@@ -66,7 +66,6 @@ public sealed class Material : Object
     public bool HasProperty(string property) => Array.IndexOf(shader.Properties, property) >= 0;
     public Texture GetTexture(string property) => _values.GetValueOrDefault(property) as Texture;
     public void SetTexture(string property, Texture value) => _values[property] = value;
-    public Color GetColor(string property) => _values.GetValueOrDefault(property) is Color c ? c : default;
     public void SetColor(string property, Color value) => _values[property] = value;
     public void SetFloat(string property, float value) => _values[property] = value;
     public void EnableKeyword(string keyword) => _keywords.Add(keyword);
@@ -76,7 +75,6 @@ public sealed class MaterialPropertyBlock
 {
     private readonly Dictionary<string, Color> _colors = new();
     public void SetColor(string property, Color value) => _colors[property] = value;
-    public Color GetColor(string property) => _colors.GetValueOrDefault(property);
 }
 
 public enum TextureFormat { RGBA32 = 4 }
