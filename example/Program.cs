@@ -94,9 +94,10 @@ public static class Host
                 System.Console.WriteLine(Me.StartAttack(null, false) ? "(the swing goes ahead)" : "(no swing)");
                 break;
             case "scroll":
-                for (int i = 0; i < Math.Abs(int.Parse(w[1])); i++)
+                int notches = int.Parse(w[1]);
+                for (int i = 0; i < Math.Abs(notches); i++)
                 {
-                    ZInput.m_scroll = Math.Sign(int.Parse(w[1]));
+                    ZInput.m_scroll = Math.Sign(notches);
                     Engine.Frame(FrameTime);
                 }
                 ZInput.m_scroll = 0f;

@@ -28,15 +28,15 @@ namespace ValheimCapsules.Tests
 
         private static Player Me => Player.m_localPlayer;
 
-        private static string Play(params string[] lines)
+        // What the game printed while the action ran.
+        private static string Output(Action action)
         {
             var output = new StringWriter();
             TextWriter console = System.Console.Out;
             System.Console.SetOut(output);
             try
             {
-                foreach (string line in lines)
-                    Host.Run(line);
+                action();
             }
             finally
             {
@@ -44,6 +44,8 @@ namespace ValheimCapsules.Tests
             }
             return output.ToString();
         }
+
+        private static string Play(params string[] lines) => Output(() => Array.ForEach(lines, Host.Run));
 
         private static string Start(params string[] lines)
         {
@@ -137,20 +139,10 @@ namespace ValheimCapsules.Tests
 
             Start([.. House, "strike"]);
             ItemDrop.ItemData other = Me.GetRightItem().Clone();
-            Assert.Contains("The seed is gone or already full.", Play("wait 1") + Capture(other));
+            Assert.Contains("The seed is gone or already full.", Play("wait 1") + Output(() => CapsuleController.Instance.OnWandAttack(Me, other)));
             Play("wait 1", "strike");
             ZNetScene.instance.Destroy(Piece.GetAllPieces().First(p => p.name.StartsWith("sign")).gameObject);
             Assert.Contains("Part of the building disappeared", Play("wait 1", "strike"));
-        }
-
-        private static string Capture(ItemDrop.ItemData item)
-        {
-            var output = new StringWriter();
-            TextWriter console = System.Console.Out;
-            System.Console.SetOut(output);
-            CapsuleController.Instance.OnWandAttack(Me, item);
-            System.Console.SetOut(console);
-            return output.ToString();
         }
 
         [Fact]
