@@ -14,7 +14,7 @@ public static class Host
 {
     private const float FrameTime = 1f / 30f;
     private const string Usage = "usage: build PREFAB X Z [YAW] [Y] | ground H [SX SZ] | stand X Z [YAW] | look X Y Z | give ITEM [N] | " +
-        "craft ITEM | equip ITEM | unequip | strike | scroll N | use | wait SECONDS | type [TEXT] | console LINE | " +
+        "craft ITEM | equip ITEM | unequip | strike | scroll N | use | remove | wait SECONDS | type [TEXT] | console LINE | " +
         "set SECTION KEY VALUE | ward X Z R | inventory | pieces | ghost";
     private static readonly int StiltKey = "vc_stilt".GetStableHashCode();
 
@@ -105,6 +105,9 @@ public static class Host
             case "use":
                 Use();
                 break;
+            case "remove":
+                Remove();
+                break;
             case "wait":
                 for (int i = 0; i < Math.Round(F(w[1]) / FrameTime); i++)
                     Engine.Frame(FrameTime);
@@ -186,18 +189,32 @@ public static class Host
         System.Console.WriteLine($"crafted {Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name)}");
     }
 
+    // The piece collider under the crosshair, within 50 m, or null.
+    private static Collider Aimed() =>
+        Physics.Raycast(Camera.position, Camera.forward, out RaycastHit hit, 50f, LayerMask.GetMask("piece")) ? hit.collider : null;
+
     // Interacting with the piece under the crosshair: a sign opens the text box, a chest opens or closes.
     private static void Use()
     {
-        int mask = LayerMask.GetMask("piece");
-        if (!Physics.Raycast(Camera.position, Camera.forward, out RaycastHit hit, 50f, mask))
+        Collider aimed = Aimed();
+        if (aimed is null)
             return;
-        if (hit.collider.GetComponentInParent<Sign>() is Sign sign)
+        if (aimed.GetComponentInParent<Sign>() is Sign sign)
             TextInput.instance.RequestText(sign, "Sign", 50);
-        else if (hit.collider.GetComponentInParent<Container>() is Container chest)
+        else if (aimed.GetComponentInParent<Container>() is Container chest)
         {
             chest.SetInUse(!chest.IsInUse());
             System.Console.WriteLine(chest.IsInUse() ? "chest opened" : "chest closed");
         }
+    }
+
+    // Taking the piece under the crosshair away, as the hammer does.
+    private static void Remove()
+    {
+        if (Aimed()?.GetComponentInParent<Piece>() is not Piece piece)
+            return;
+        string prefab = Utils.GetPrefabName(piece.gameObject);
+        ZNetScene.instance.Destroy(piece.gameObject);
+        System.Console.WriteLine($"removed {prefab}");
     }
 }

@@ -140,8 +140,7 @@ namespace ValheimCapsules.Tests
             Start([.. House, "strike"]);
             ItemDrop.ItemData other = Me.GetRightItem().Clone();
             Assert.Contains("The seed is gone or already full.", Play("wait 1") + Output(() => CapsuleController.Instance.OnWandAttack(Me, other)));
-            Play("wait 1", "strike");
-            ZNetScene.instance.Destroy(Piece.GetAllPieces().First(p => p.name.StartsWith("sign")).gameObject);
+            Assert.Contains("removed sign", Play("wait 1", "strike", "look 10 0.75 1.05", "remove", "look 10 0.3 0"));
             Assert.Contains("Part of the building disappeared", Play("wait 1", "strike"));
         }
 
