@@ -198,7 +198,7 @@ public sealed class Transform : Component, IEnumerable
     public Quaternion localRotation = Quaternion.identity;
     public Vector3 localScale = Vector3.one;
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent => _parent;
 
     public void SetParent(Transform p, bool worldPositionStays = true)
     {
@@ -230,7 +230,6 @@ public sealed class Transform : Component, IEnumerable
         set => localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
     }
 
-    public Vector3 lossyScale => localToWorldMatrix.lossyScale;
     public Vector3 forward => rotation * Vector3.forward;
 
     public Transform Find(string path)

@@ -22,12 +22,9 @@ public struct Vector3
     public static Vector3 right => new(1, 0, 0);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public override bool Equals(object o) => o is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -39,7 +36,6 @@ public struct Vector3
     public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
     public float this[int i] { get => Unsafe.Add(ref x, (uint)i < 3 ? i : throw new IndexOutOfRangeException()); set => Unsafe.Add(ref x, (uint)i < 3 ? i : throw new IndexOutOfRangeException()) = value; }
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
-    public static implicit operator Vector4(Vector3 v) => new(v.x, v.y, v.z, 0);
     public static implicit operator Vector3(Vector4 v) => new(v.x, v.y, v.z);
 }
 
@@ -165,7 +161,7 @@ public struct Ray
     Vector3 dir;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; dir = direction.normalized; }
     public Vector3 origin { get; set; }
-    public Vector3 direction { get => dir; set => dir = value.normalized; }
+    public Vector3 direction => dir;
     public Vector3 GetPoint(float distance) => origin + dir * distance;
 }
 
@@ -173,8 +169,8 @@ public struct Bounds
 {
     Vector3 c, e;
     public Bounds(Vector3 center, Vector3 size) { c = center; e = size * 0.5f; }
-    public Vector3 center { get => c; set => c = value; }
-    public Vector3 size { get => e * 2; set => e = value * 0.5f; }
+    public Vector3 center => c;
+    public Vector3 size => e * 2;
     public Vector3 min => c - e;
     public Vector3 max => c + e;
     public void Encapsulate(Vector3 p)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's physics queries: colliders as world-space boxes, layers by
+// Stand-in for the Unity engine's physics queries: colliders as boxes in their own frame, layers by
 // name, and a raycast that also finds the game's terrain (ZoneSystem) by stepping along the ray.
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,7 @@ public abstract class Collider : Component
     public bool enabled = true;
     public bool isTrigger;
 
-    protected abstract Bounds Local { get; }
+    internal abstract Bounds Local { get; }
 
     /// <summary>The world-space box around the collider's local shape.</summary>
     public Bounds bounds
@@ -32,20 +32,20 @@ public sealed class BoxCollider : Collider
 {
     public Vector3 center;
     public Vector3 size = Vector3.one;
-    protected override Bounds Local => new(center, size);
+    internal override Bounds Local => new(center, size);
 }
 
 public sealed class MeshCollider : Collider
 {
     public Mesh sharedMesh;
-    protected override Bounds Local => sharedMesh is null ? default : sharedMesh.bounds;
+    internal override Bounds Local => sharedMesh is null ? default : sharedMesh.bounds;
 }
 
 public sealed class SphereCollider : Collider
 {
     public Vector3 center;
     public float radius = 0.5f;
-    protected override Bounds Local => new(center, Vector3.one * radius * 2f);
+    internal override Bounds Local => new(center, Vector3.one * radius * 2f);
 }
 
 public sealed class CapsuleCollider : Collider
@@ -55,7 +55,7 @@ public sealed class CapsuleCollider : Collider
     public float height = 2f;
     public int direction = 1;
 
-    protected override Bounds Local
+    internal override Bounds Local
     {
         get
         {
@@ -98,10 +98,17 @@ public static class Physics
                 continue;
             foreach (Collider c in go.components.OfType<Collider>())
             {
-                if (c.enabled && !c.isTrigger && c.bounds.IntersectRay(ray, out float d) && d <= maxDistance)
+                // In the collider's own frame, against its own box; a box that holds the start is no hit.
+                Matrix4x4 toLocal = c.transform.worldToLocalMatrix;
+                var local = new Ray(toLocal.MultiplyPoint3x4(origin), toLocal.MultiplyVector(direction));
+                if (!c.enabled || c.isTrigger || !c.Local.IntersectRay(local, out float t) || t <= 0f)
+                    continue;
+                Vector3 point = c.transform.localToWorldMatrix.MultiplyPoint3x4(local.GetPoint(t));
+                float d = Vector3.Distance(origin, point);
+                if (d <= maxDistance)
                 {
                     maxDistance = d;
-                    hitInfo = new RaycastHit { point = ray.GetPoint(d), distance = d, collider = c };
+                    hitInfo = new RaycastHit { point = point, distance = d, collider = c };
                     found = true;
                 }
             }

@@ -145,9 +145,8 @@ public static class Graphics
 public sealed class Sprite : Object
 {
     public Texture2D texture;
-    public Rect rect;
 
-    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect, name = texture.name };
+    public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, name = texture.name };
 }
 
 public sealed class Light : Behaviour
