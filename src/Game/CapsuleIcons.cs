@@ -38,12 +38,13 @@ namespace ValheimCapsules.Game
             {
                 return entry.Sprite;
             }
-            entry.Encoded = encoded;
-            entry.Sprite = null;
+            // Before the scene is loaded nothing is cached, so the icon is rendered once it is.
             if (ZNetScene.instance == null)
             {
                 return null;
             }
+            entry.Encoded = encoded;
+            entry.Sprite = null;
             try
             {
                 entry.Sprite = Render(Core.BlueprintCodec.Decode(encoded));

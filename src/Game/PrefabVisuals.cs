@@ -33,7 +33,13 @@ namespace ValheimCapsules.Game
             {
                 return v;
             }
-            GameObject prefab = ZNetScene.instance?.GetPrefab(prefabName);
+            // Before the scene is loaded nothing is cached, so the prefab is looked up again once
+            // it is.
+            if (ZNetScene.instance == null)
+            {
+                return null;
+            }
+            GameObject prefab = ZNetScene.instance.GetPrefab(prefabName);
             v = prefab == null ? null : Build(prefab);
             Cache[prefabName] = v;  // null is cached too, so a missing prefab isn't searched for every frame
             return v;
