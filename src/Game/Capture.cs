@@ -60,11 +60,11 @@ namespace ValheimCapsules.Game
             // Stilts from an earlier plant are kept out of the blueprint. They serve only to mark
             // which pieces stand on them.
             List<Piece> content = scan.Pieces.Where(p => !Spawner.IsStilt(p)).ToList();
-            List<Piece> peopleStand = scan.Pieces.Where(Spawner.IsStilt).ToList();
+            List<Piece> stiltPieces = scan.Pieces.Where(Spawner.IsStilt).ToList();
             // Centre of the scan's footprint at height 0. For example, x from 10 to 20 gives 15.
             var flat = new CoreVec3((scan.Bounds.Min.X + scan.Bounds.Max.X) / 2f, 0f, (scan.Bounds.Min.Z + scan.Bounds.Max.Z) / 2f);
             Core.Aabb[] bounds = content.Select(p => StructureScanner.LocalBounds(p, flat, yaw)).ToArray();
-            var stiltBounds = peopleStand.Select(p => StructureScanner.LocalBounds(p, flat, yaw)).ToList();
+            var stiltBounds = stiltPieces.Select(p => StructureScanner.LocalBounds(p, flat, yaw)).ToList();
 
             var grounded = new bool[content.Count];
             var sitsOnStilt = new bool[content.Count];

@@ -122,11 +122,11 @@ namespace ValheimCapsules.Game
             var missing = new List<string>();
             foreach (KeyValuePair<string, int> need in cost)
             {
-                int short_ = need.Value - inv.CountItems(need.Key);
-                if (short_ > 0)
+                int shortfall = need.Value - inv.CountItems(need.Key);
+                if (shortfall > 0)
                 {
                     // The key is a localization token, turned into display text here.
-                    missing.Add($"{short_} {Localization.instance.Localize(need.Key).ToLowerInvariant()}");
+                    missing.Add($"{shortfall} {Localization.instance.Localize(need.Key).ToLowerInvariant()}");
                 }
             }
             return missing.Count == 0 ? null : $"Missing {string.Join(", ", missing)} for stilts.";

@@ -59,12 +59,12 @@ internal static class WandModel
         float[] widths = { 0.05f, 0.05f, 0.046f };
         for (var i = 0; i < bands.Length; i++)
         {
-            var cx = widths[i];
+            var width = widths[i];
             // The Unity cylinder primitive is 1 wide and 2 tall, so each band is widths[i] m
             // across and 0.024 m thick.
             Part(attach, "band", cyl, new[] { ringMat },
                 new Vector3(0f, 0f, bands[i]), Quaternion.Euler(90f, 0f, 0f),
-                new Vector3(cx, 0.012f, cx));
+                new Vector3(width, 0.012f, width));
         }
 
         // Light copied from the ancient seed, tinted gold.
