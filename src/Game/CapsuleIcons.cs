@@ -27,7 +27,7 @@ namespace ValheimCapsules.Game
 
         public static Sprite Get(ItemDrop.ItemData item)
         {
-            if (!item.m_customData.TryGetValue("vc.blueprint", out string encoded))
+            if (!item.m_customData.TryGetValue(CapsuleSeedItem.DataKey, out string encoded))
             {
                 return null;
             }

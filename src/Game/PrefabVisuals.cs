@@ -56,7 +56,7 @@ namespace ValheimCapsules.Game
 
             // Only the highest-detail LOD tier is kept; the renderers of the lower tiers are skipped.
             LODGroup[] groups = prefab.GetComponentsInChildren<LODGroup>(true);
-            var lowLod = new System.Collections.Generic.HashSet<Renderer>();
+            var lowLod = new HashSet<Renderer>();
             foreach (LODGroup g in groups)
             {
                 LOD[] lods = g.GetLODs();
